@@ -56,10 +56,10 @@ public class QueueControllerTests
         string call = Guid.NewGuid().ToString();
         var tracing = Registry.LocalMachine.CreateSubKey(Key + @"\Tracing");
         tracing.SetValue("LogLevel", "0");
-        Thread.Sleep(2500);
+        Thread.Sleep(3000);
         Controller.LogString(call, "dropped");
         tracing.SetValue("LogLevel", "6");
-        Thread.Sleep(2500);
+        Thread.Sleep(3000);
         Controller.LogString(call, "written");
         Assert.DoesNotContain(call + " dropped", Trace("SwyxQueueScripting.sil"));
         Assert.Contains(call + " written", Trace("SwyxQueueScripting.sil"));
