@@ -20,7 +20,6 @@ namespace Gurock.SmartInspect
 
         readonly List<string> files = new List<string>();
         readonly Dictionary<string, StreamWriter> viewers = new Dictionary<string, StreamWriter>();
-        string connections = string.Empty;
 
         public SmartInspect(string appName) { AppName = appName; }
 
@@ -33,7 +32,6 @@ namespace Gurock.SmartInspect
         // e.g. file(filename=C:\x.sil, append=true), tcp(host="localhost")
         public string Connections
         {
-            get { return connections; }
             set
             {
                 lock (this)
@@ -41,7 +39,6 @@ namespace Gurock.SmartInspect
                     foreach (var viewer in viewers.Values) viewer?.Dispose();
                     files.Clear();
                     viewers.Clear();
-                    connections = value;
                     foreach (Match m in Regex.Matches(value, @"(\w+)\(([^)]*)\)"))
                     {
                         var options = new Dictionary<string, string>();
@@ -50,7 +47,11 @@ namespace Gurock.SmartInspect
                             string[] pair = option.Split(new[] { '=' }, 2);
                             if (pair.Length == 2) options[pair[0].Trim()] = pair[1].Trim().Trim('"');
                         }
-                        if (m.Groups[1].Value == "file") files.Add(options["filename"]);
+                        if (m.Groups[1].Value == "file")
+                        {
+                            files.Add(options["filename"]);
+                            Directory.CreateDirectory(Path.GetDirectoryName(options["filename"]));
+                        }
                         else if (m.Groups[1].Value == "tcp") viewers[options["host"]] = null;
                     }
                 }
@@ -67,10 +68,7 @@ namespace Gurock.SmartInspect
             lock (this)
             {
                 foreach (string file in files)
-                {
-                    Directory.CreateDirectory(Path.GetDirectoryName(file));
                     File.AppendAllText(file, line + Environment.NewLine);
-                }
                 foreach (string host in new List<string>(viewers.Keys))
                 {
                     try
