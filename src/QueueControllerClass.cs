@@ -44,11 +44,12 @@ namespace SwyxQueueLibrary
 
                     RK.SetValue("QueueControllerServer", QueueControllerServer, RegistryValueKind.String);
                     RK.SetValue("ServicePort", ServicePort, RegistryValueKind.DWord);
+                    RK.Close();
                 }
 
                 QueueControllerServer = (QueueControllerServer == "localhost") ? Dns.GetHostName() : QueueControllerServer;
                 HostAddress = Dns.GetHostAddresses(QueueControllerServer)[0].ToString();
-                RemoteAddress = string.Format("tcp://{0}:{1}/QueueControllerRemotingService", HostAddress, ServicePort);
+                RemoteAddress = string.Format("tcp://{0}:{1}/QueueControllerRemotingService", HostAddress.Contains(":") ? "[" + HostAddress + "]" : HostAddress, ServicePort);
                 
                 LibraryTracing.LibrarySession.LogString(Gurock.SmartInspect.Level.Message, "QueueLibrary::QueueControllerClass:Constructor:HostName", QueueControllerServer);
                 LibraryTracing.LibrarySession.LogString(Gurock.SmartInspect.Level.Message, "QueueLibrary::QueueControllerClass:Constructor:HostAddress", HostAddress);
@@ -311,6 +312,9 @@ namespace SwyxQueueLibrary
                     else
                         ScriptingInspector.Enabled = false;
                 }
+
+                if (RK != null)
+                    RK.Close();
             }
             catch (Exception E)
             {
@@ -413,6 +417,9 @@ namespace SwyxQueueLibrary
                     else
                         LibraryInspector.Enabled = false;
                 }
+
+                if (RK != null)
+                    RK.Close();
             }
             catch (Exception E)
             {

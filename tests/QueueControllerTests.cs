@@ -24,12 +24,15 @@ public class QueueControllerTests
         listener.Stop();
         Registry.LocalMachine.CreateSubKey(Key).SetValue("ServicePort", port, RegistryValueKind.DWord);
         SetServer("127.0.0.1");
-        Registry.LocalMachine.CreateSubKey(Key + @"\Tracing").SetValue("LogLevel", "6");
+        SetLogLevel("6");
         QueueControllerService.Start(port);
         Controller = new QueueControllerClass();
     }
 
     static void SetServer(string server) { Registry.LocalMachine.CreateSubKey(Key).SetValue("QueueControllerServer", server); }
+
+    // A key of its own each time: under Mono the library's Close of the same key drops one that is held.
+    static void SetLogLevel(string level) { Registry.LocalMachine.CreateSubKey(Key + @"\Tracing").SetValue("LogLevel", level); }
 
     static string NewQueue(int size)
     {
@@ -54,11 +57,10 @@ public class QueueControllerTests
     public void LogLevelChangeTakesEffectWithoutRestart()
     {
         string call = Guid.NewGuid().ToString();
-        var tracing = Registry.LocalMachine.CreateSubKey(Key + @"\Tracing");
-        tracing.SetValue("LogLevel", "0");
+        SetLogLevel("0");
         Thread.Sleep(3000);
         Controller.LogString(call, "dropped");
-        tracing.SetValue("LogLevel", "6");
+        SetLogLevel("6");
         Thread.Sleep(3000);
         Controller.LogString(call, "written");
         Assert.DoesNotContain(call + " dropped", Trace("SwyxQueueScripting.sil"));
@@ -189,13 +191,19 @@ public class QueueControllerTests
     }
 
     [Fact]
-    public void UnresolvableServerIsTracedAndDoesNotThrow()
+    public void ServerAddressIsTracedAndAnUnresolvableOneDoesNotThrow()
     {
         int before = Trace("SwyxQueueLibrary.sil").Length;
-        SetServer("no-such-host.invalid");
-        try { new QueueControllerClass(); }
+        try
+        {
+            SetServer("::1");
+            new QueueControllerClass();
+            SetServer("no-such-host.invalid");
+            new QueueControllerClass();
+        }
         finally { SetServer("127.0.0.1"); }
         string traced = Trace("SwyxQueueLibrary.sil").Substring(before);
+        Assert.Contains("\ttcp://[::1]:", traced);
         Assert.Contains("\tError\tLibrary\t", traced);
         Assert.Contains("SocketException", traced);
     }
