@@ -95,23 +95,17 @@ namespace SwyxQueueLibrary
         #region Queue management
         public int CreateQueue(string QueueID, string QueueName, int QueueSize)
         {
-            int result = this.RemoteObject.CreateQueue(QueueID, QueueName, QueueSize);
-
-            return result;
+            return this.RemoteObject.CreateQueue(QueueID, QueueName, QueueSize);
         }
 
         public int DeleteQueue(string QueueID)
         {
-            int result = this.RemoteObject.DeleteQueue(QueueID);
-
-            return result;
+            return this.RemoteObject.DeleteQueue(QueueID);
         }
 
         public int GetQueueAttributes(string QueueID, ref string QueueName, ref int QueueSize, ref int ActQueueSize)
         {
-            int result = this.RemoteObject.GetQueueAttributes(QueueID, ref QueueName, ref QueueSize, ref ActQueueSize);
-
-            return result;
+            return this.RemoteObject.GetQueueAttributes(QueueID, ref QueueName, ref QueueSize, ref ActQueueSize);
         }
 
         public int SetQueueAttributes(string QueueID, string QueueName, int QueueSize)
@@ -123,23 +117,17 @@ namespace SwyxQueueLibrary
         #region Call management
         public int AddCallToQueue(string QueueID, string CallID, int Position)
         {
-            int result = this.RemoteObject.AddCallToQueue(QueueID, CallID, Position);
-
-            return result;
+            return this.RemoteObject.AddCallToQueue(QueueID, CallID, Position);
         }
 
         public int AddCallToQueueEx(string QueueID, string CallID, int Position, object[,] Parameters)
         {
-            int result = this.RemoteObject.AddCallToQueue(QueueID, CallID, Position, Parameters);
-
-            return result;
+            return this.RemoteObject.AddCallToQueue(QueueID, CallID, Position, Parameters);
         }
 
         public int RemoveCallFromQueue(string QueueID, string CallID)
         {
-            int result = this.RemoteObject.RemoveCallFromQueue(QueueID, CallID);
-
-            return result;
+            return this.RemoteObject.RemoveCallFromQueue(QueueID, CallID);
         }
 
         public int GetCallProperty(string QueueID, string CallID, string PropertyName, ref object PropertyValue, object DefaultValue)
@@ -151,9 +139,7 @@ namespace SwyxQueueLibrary
 
         public int SetCallProperty(string QueueID, string CallID, string PropertyName, object PropertyValue)
         {
-            int result = this.RemoteObject.SetCallProperty(QueueID, CallID, PropertyName, PropertyValue);
-
-            return result;
+            return this.RemoteObject.SetCallProperty(QueueID, CallID, PropertyName, PropertyValue);
         }
         #endregion
 
@@ -167,9 +153,7 @@ namespace SwyxQueueLibrary
 
         public int SetQueueProperty(string QueueID, string PropertyName, object PropertyValue)
         {
-            int result = this.RemoteObject.SetQueueProperty(QueueID, PropertyName, PropertyValue);
-
-            return result;
+            return this.RemoteObject.SetQueueProperty(QueueID, PropertyName, PropertyValue);
         }
         #endregion
 
@@ -183,25 +167,19 @@ namespace SwyxQueueLibrary
 
         public int SetGlobalProperty(string PropertyName, object PropertyValue)
         {
-            int result = this.RemoteObject.SetGlobalProperty(PropertyName, PropertyValue);
-
-            return result;
+            return this.RemoteObject.SetGlobalProperty(PropertyName, PropertyValue);
         }
         #endregion
 
         #region Additional methods
         public int AddUserToGroup(string UserName, string GroupName, int MaxMembers, int Logging)
         {
-            int result = this.RemoteObject.AddRemoveUserToOrFromGroup(UserName, GroupName, 0, MaxMembers, false, Logging);
-
-            return result;
+            return this.RemoteObject.AddRemoveUserToOrFromGroup(UserName, GroupName, 0, MaxMembers, false, Logging);
         }
 
         public int RemoveUserFromGroup(string UserName, string GroupName, int MinMembers, int Logging)
         {
-            int result = this.RemoteObject.AddRemoveUserToOrFromGroup(UserName, GroupName, MinMembers, 0, true, Logging);
-
-            return result;
+            return this.RemoteObject.AddRemoveUserToOrFromGroup(UserName, GroupName, MinMembers, 0, true, Logging);
         }
 
         public int LogString(string CallID, string LogEntry)
@@ -214,9 +192,7 @@ namespace SwyxQueueLibrary
 
         public int SendMessage(string Message, string UserName)
         {
-            int result = this.RemoteObject.SendMessage(Message, UserName);
-
-            return result;
+            return this.RemoteObject.SendMessage(Message, UserName);
         }
         #endregion
     }
